@@ -30,7 +30,7 @@ internal static class Installer
     public static string StartupShortcut => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.Startup), "TouchBridge.lnk");
 
-    public static string? CurrentExe => Environment.ProcessPath;
+    public static string? CurrentExe => Application.ExecutablePath;
 
     /// <summary>True when this copy of the program is the one in the install folder.</summary>
     public static bool RunningFromInstallLocation()
@@ -185,12 +185,11 @@ internal static class Installer
 
     private static void CreateShortcut(string path, string description)
     {
-        // Shortcut folders may not exist yet in a fresh profile, and saving a shortcut needs its
-        // folder.
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-
-        // WScript.Shell via late binding - no COM interop reference needed.
-        Type? shellType = Type.GetTypeFromProgID("WScript.Shell");
+        // WScript.Shell via late binding - no COM interop reference needed. Without COM (Mono)
+        // the lookup throws NotImplementedException, which counts as no WScript.Shell.
+        Type? shellType;
+        try { shellType = Type.GetTypeFromProgID("WScript.Shell"); }
+        catch (NotImplementedException) { shellType = null; }
         // Without WScript.Shell no shortcut is made, yet Install still logs the shortcut as
         // created.
         if (shellType == null)
@@ -202,6 +201,9 @@ internal static class Installer
         {
             return;
         }
+        // Shortcut folders may not exist yet in a fresh profile, and saving a shortcut needs its
+        // folder.
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         dynamic link = shell.CreateShortcut(path);
         link.TargetPath = InstalledExe;
         link.WorkingDirectory = InstallDirectory;

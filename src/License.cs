@@ -440,3 +440,24 @@ public sealed class LicenseManager
         }
     }
 }
+
+/// <summary>
+/// net48 has no ECDsa.ImportSubjectPublicKeyInfo. The key above is a P-256 SubjectPublicKeyInfo,
+/// whose last 64 bytes are the point's X and Y.
+/// </summary>
+internal static class ECDsaKeyImport
+{
+    public static void ImportSubjectPublicKeyInfo(this ECDsa ecdsa, byte[] source, out int bytesRead)
+    {
+        ecdsa.ImportParameters(new ECParameters
+        {
+            Curve = ECCurve.NamedCurves.nistP256,
+            Q = new ECPoint
+            {
+                X = source.Skip(source.Length - 64).Take(32).ToArray(),
+                Y = source.Skip(source.Length - 32).ToArray()
+            }
+        });
+        bytesRead = source.Length;
+    }
+}

@@ -123,7 +123,7 @@ public sealed class LicenseDialog : Form
         panel.Controls.Add(LinkTo(Branding.SupportEmail, LicenseRequest.BuildMailto(), new Point(64, 152)));
 
         panel.Controls.Add(new Label { Text = "Web", ForeColor = Muted, Location = new Point(258, 152), AutoSize = true });
-        panel.Controls.Add(LinkTo(Branding.SupportUrl, Branding.SupportUrl, new Point(296, 152)));
+        panel.Controls.Add(LinkTo(Branding.Website, Branding.Website, new Point(296, 152)));
     }
 
     private void BuildKeyEntry()

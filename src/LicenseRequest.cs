@@ -22,7 +22,7 @@ internal static class LicenseRequest
         // The machine ID is the one thing needed to issue a key tied to this PC; the other lines
         // help with support.
         sb.AppendLine($"Machine ID : {MachineId.Current}");
-        sb.AppendLine($"Product    : {Branding.AppName} {Branding.Version}");
+        sb.AppendLine($"Product    : {Branding.ProductName} {Branding.Version}");
         sb.AppendLine($"Windows    : {Environment.OSVersion.VersionString}");
         // Uses the local date, because the person reading the request only needs the day it was
         // made.
