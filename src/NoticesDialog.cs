@@ -5,8 +5,8 @@ public sealed class NoticesDialog : Form
 {
     private const string Notices =
         "TouchBridge carries these third-party components inside TouchBridge.exe:\r\n\r\n" +
-        "System.Text.Json, System.Text.Encodings.Web, System.Memory, System.Buffers,\r\n" +
-        "System.Numerics.Vectors, System.Runtime.CompilerServices.Unsafe,\r\n" +
+        "System.Text.Json, System.Text.Encodings.Web, System.Memory, System.Buffers, " +
+        "System.Numerics.Vectors, System.Runtime.CompilerServices.Unsafe, " +
         "System.Threading.Tasks.Extensions, System.ValueTuple, Microsoft.Bcl.AsyncInterfaces\r\n" +
         "    Copyright (c) .NET Foundation and Contributors. MIT License.\r\n\r\n" +
         "Polyfill\r\n" +
@@ -60,5 +60,6 @@ public sealed class NoticesDialog : Form
         Controls.AddRange(new Control[] { text, close });
         AcceptButton = close;
         CancelButton = close;
+        ActiveControl = close;
     }
 }

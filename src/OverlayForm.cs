@@ -29,6 +29,8 @@ public sealed class OverlayForm : Form
         DoubleBuffered = true;
         KeyPreview = true;
         Font = new Font("Segoe UI", 10f);
+        // Mono does not activate a window on Show, and Escape needs the keyboard.
+        Shown += (_, _) => Activate();
     }
 
     private static Rectangle AreaOf(Zone zone) => new(zone.X, zone.Y, zone.Width, zone.Height);

@@ -69,9 +69,8 @@ public sealed class SettingsDialog : Form
             ForeColor = Color.DimGray,
         });
 
-        // The step is smaller than the note's 60 px height, so the buttons are placed over the
-        // note's lower part.
-        y += 38;
+        // The buttons go below the note's 60 px height.
+        y += 68;
         var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(268, y), Width = 84 };
         var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(360, y), Width = 84 };
         Controls.Add(ok); Controls.Add(cancel);
