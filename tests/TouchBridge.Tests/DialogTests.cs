@@ -11,12 +11,14 @@ public class DialogTests
         var zone = new Zone { Id = 3, Name = "Old", Address = "/old", ArgValue = 1, ReleaseAddress = "/r" };
 
         Edit(DialogResult.Cancel);
-        Assert.Equal(("Old", "/old", OscArgType.Int, 1f, 0, false), (zone.Name, zone.Address, zone.ArgType, zone.ArgValue, zone.DebounceMs, zone.RequireLivePlugin));
-        Assert.Equal((false, "/r", OscArgType.Int, 0f), (zone.SendOnRelease, zone.ReleaseAddress, zone.ReleaseArgType, zone.ReleaseArgValue));
+        Assert.Equal(("Old", "/old", OscArgType.Int, 1f, 0, false, false, "/r", OscArgType.Int, 0f), Fields());
 
         Edit(DialogResult.OK);
-        Assert.Equal(("New", "/new", OscArgType.Float, 0.5f, 200, true), (zone.Name, zone.Address, zone.ArgType, zone.ArgValue, zone.DebounceMs, zone.RequireLivePlugin));
-        Assert.Equal((true, "/off", OscArgType.None, 2f), (zone.SendOnRelease, zone.ReleaseAddress, zone.ReleaseArgType, zone.ReleaseArgValue));
+        Assert.Equal(("New", "/new", OscArgType.Float, 0.5f, 200, true, true, "/off", OscArgType.None, 2f), Fields());
+
+        (string, string, OscArgType, float, int, bool, bool, string, OscArgType, float) Fields() =>
+            (zone.Name, zone.Address, zone.ArgType, zone.ArgValue, zone.DebounceMs, zone.RequireLivePlugin,
+             zone.SendOnRelease, zone.ReleaseAddress, zone.ReleaseArgType, zone.ReleaseArgValue);
 
         void Edit(DialogResult result)
         {
