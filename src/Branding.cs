@@ -31,9 +31,15 @@ internal static class Branding
     public static Icon AppIcon =>
         _icon ?? (_icon = LoadResource("TouchBridge.icon.ico", s => new Icon(s)) ?? SystemIcons.Application);
 
-    // Full-colour logo for the About dialog.
+    // Full-colour logo for the About dialog. An image needs its stream for its whole life, so it
+    // reads from a copy that stays open rather than from the resource stream LoadResource closes.
     public static Image? Logo =>
-        _logo ?? (_logo = LoadResource("TouchBridge.logo.png", Image.FromStream));
+        _logo ?? (_logo = LoadResource("TouchBridge.logo.png", s =>
+        {
+            var copy = new MemoryStream();
+            s.CopyTo(copy);
+            return Image.FromStream(copy);
+        }));
 
     // Tray icon: dimmed when the overlay is stopped so "running" reads at a glance.
     public static Icon TrayIcon(bool running)

@@ -54,7 +54,8 @@ public sealed class ResolumeApi : IDisposable
         _log($"reading clip state from Resolume API at http://{host}:{port} every {interval}ms");
         // The loop gets the token by value; Stop can dispose the source without the running task
         // reading a null field.
-        _ = Task.Run(() => PollLoop(interval, _cts.Token));
+        var token = _cts.Token;
+        _ = Task.Run(() => PollLoop(interval, token));
     }
 
     public void Stop()

@@ -152,9 +152,9 @@ public sealed class ZoneDialog : Form
     private bool Apply()
     {
         var address = _address.Text.Trim();
-        // Only the main address is checked; the release address is stored as typed, even when
-        // empty.
-        if (!address.StartsWith('/'))
+        var releaseAddress = _releaseAddress.Text.Trim();
+        // The release address is checked too while the release message is switched on.
+        if (!address.StartsWith('/') || (_onRelease.Checked && !releaseAddress.StartsWith('/')))
         {
             MessageBox.Show(this,
                 "An OSC address must start with a forward slash, e.g. /composition/columns/1/connect",
@@ -174,7 +174,7 @@ public sealed class ZoneDialog : Form
         _zone.RequireLivePlugin = _requireLive.Checked;
 
         _zone.SendOnRelease = _onRelease.Checked;
-        _zone.ReleaseAddress = _releaseAddress.Text.Trim();
+        _zone.ReleaseAddress = releaseAddress;
         _zone.ReleaseArgType = (OscArgType)_releaseArgType.SelectedItem!;
         _zone.ReleaseArgValue = (float)_releaseArgValue.Value;
         return true;
